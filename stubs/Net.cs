@@ -2,7 +2,7 @@
 // process, with no network and no server. Each NetworkSession object is one console's view of a
 // session; PlayerMatch sessions created in this process are what Find lists. SendData queues the
 // bytes for every other gamer of the session; GamerJoined and GamerLeft are raised from each view's
-// next Update().
+// next Update(); its gamer collections change at once.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -154,18 +154,29 @@ namespace Microsoft.Xna.Framework.Net
         private readonly SessionCore core;
         internal readonly List<SignedInGamer> Locals;
         private readonly Dictionary<SignedInGamer, NetworkGamer> gamers = new Dictionary<SignedInGamer, NetworkGamer>();
-        private readonly Queue<(SignedInGamer member, bool joined)> pending = new Queue<(SignedInGamer, bool)>();
+        private readonly Queue<(NetworkGamer gamer, bool joined)> pending = new Queue<(NetworkGamer, bool)>();
 
         private NetworkSession(SessionCore core, IEnumerable<SignedInGamer> locals)
         {
             this.core = core;
             Locals = locals.ToList();
             foreach (SignedInGamer member in core.Members.Concat(Locals))
-                pending.Enqueue((member, true));
+                Arrive(member);
             foreach (NetworkSession other in core.Views)
                 foreach (SignedInGamer member in Locals)
-                    other.pending.Enqueue((member, true));
+                    other.Arrive(member);
             core.Views.Add(this);
+        }
+
+        /// <summary>A gamer is in this view's collections at once; its GamerJoined waits for Update().</summary>
+        private void Arrive(SignedInGamer member)
+        {
+            NetworkGamer gamer = GamerFor(member);
+            if (gamer is LocalNetworkGamer local)
+                LocalGamers.Items.Add(local);
+            else
+                RemoteGamers.Items.Add(gamer);
+            pending.Enqueue((gamer, true));
         }
 
         public bool AllowHostMigration { get; set; }
@@ -237,21 +248,11 @@ namespace Microsoft.Xna.Framework.Net
         {
             while (pending.Count > 0)
             {
-                var (member, joined) = pending.Dequeue();
-                NetworkGamer gamer = GamerFor(member);
+                var (gamer, joined) = pending.Dequeue();
                 if (joined)
-                {
-                    if (gamer is LocalNetworkGamer local)
-                        LocalGamers.Items.Add(local);
-                    else
-                        RemoteGamers.Items.Add(gamer);
                     GamerJoined?.Invoke(this, new GamerJoinedEventArgs(gamer));
-                }
                 else
-                {
-                    RemoteGamers.Items.Remove(gamer);
                     GamerLeft?.Invoke(this, new GamerLeftEventArgs(gamer));
-                }
             }
         }
 
@@ -263,7 +264,11 @@ namespace Microsoft.Xna.Framework.Net
             core.Views.Remove(this);
             foreach (NetworkSession other in core.Views)
                 foreach (SignedInGamer member in Locals)
-                    other.pending.Enqueue((member, false));
+                {
+                    NetworkGamer gamer = other.GamerFor(member);
+                    other.RemoteGamers.Items.Remove(gamer);
+                    other.pending.Enqueue((gamer, false));
+                }
             if (core.Ended)
                 SessionCore.All.Remove(core);
         }
