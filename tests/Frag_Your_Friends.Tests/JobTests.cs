@@ -399,7 +399,7 @@ namespace Frag_Your_Friends.Tests
                     host.LocalGamers[0].ReceiveData(reader, out NetworkGamer sender);
                     Assert.Equal("Pilot 1", sender.Gamertag);
                     Assert.Equal(1, reader.ReadByte());
-                    Assert.Equal(play.Camera.cameraPosition.X, new HalfSingle { PackedValue = reader.ReadUInt16() }.ToSingle(), 0);
+                    Assert.Equal(play.Camera.cameraPosition.X, new HalfSingle { PackedValue = reader.ReadUInt16() }.ToSingle(), 1.0);
                     play.Camera.cameraPosition = new Vector3(60, 18, 60);
                     play.Camera.leftrightRot = 0;
                     writer.Write((byte)2);

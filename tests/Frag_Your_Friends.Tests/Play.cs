@@ -125,7 +125,7 @@ namespace Frag_Your_Friends.Tests
                 for (int x = area.Left; x < area.Right; x++)
                 {
                     Color c = frame[y * 800 + x];
-                    if (Math.Abs(c.R - colour.R) + Math.Abs(c.G - colour.G) + Math.Abs(c.B - colour.B) < 40)
+                    if (Math.Abs(c.R - colour.R) + Math.Abs(c.G - colour.G) + Math.Abs(c.B - colour.B) < 12)
                         return true;
                 }
             return false;
