@@ -38,8 +38,7 @@ def face(center, u, v, toward):  # a quad, wound clockwise as seen from the side
     corners = [[center[i] + su * u[i] + sv * v[i] for i in range(3)] for su, sv in ((-1, -1), (1, -1), (1, 1), (-1, 1))]
     cross = [u[1] * v[2] - u[2] * v[1], u[2] * v[0] - u[0] * v[2], u[0] * v[1] - u[1] * v[0]]
     order = [0, 1, 2, 0, 2, 3] if sum(a * b for a, b in zip(cross, toward)) < 0 else [0, 2, 1, 0, 3, 2]
-    normal = toward
-    verts = [struct.pack("<8f", *corners[k], *normal, (k in (1, 2)) * 1.0, (k in (2, 3)) * 1.0) for k in range(4)]
+    verts = [struct.pack("<8f", *corners[k], *toward, (k in (1, 2)) * 1.0, (k in (2, 3)) * 1.0) for k in range(4)]
     return verts, order
 
 def box_faces(hx, hy, hz, inside=False):

@@ -362,20 +362,6 @@ namespace Frag_Your_Friends.Tests
                 })));
         }
 
-        private static void SendShip(LocalNetworkGamer gamer, PacketWriter writer, Vector3 position, bool active)
-        {
-            writer.Write((byte)1);
-            writer.Write(new HalfSingle(position.X).PackedValue);
-            writer.Write(new HalfSingle(position.Y).PackedValue);
-            writer.Write(new HalfSingle(position.Z).PackedValue);
-            writer.Write((byte)0);
-            writer.Write((byte)0);
-            writer.Write((byte)(active ? 1 : 0));
-            writer.Write((byte)1);
-            writer.Write((byte)1);
-            gamer.SendData(writer, SendDataOptions.None);
-        }
-
         [Fact]
         public void An_online_war_trades_ships_and_shots_with_a_remote_player()
         {
@@ -402,12 +388,9 @@ namespace Frag_Your_Friends.Tests
                     Assert.Equal(play.Camera.cameraPosition.X, new HalfSingle { PackedValue = reader.ReadUInt16() }.ToSingle(), 1.0);
                     play.Camera.cameraPosition = new Vector3(60, 18, 60);
                     play.Camera.leftrightRot = 0;
-                    writer.Write((byte)2);
-                    writer.Write((byte)0);
-                    foreach (float f in new[] { 50f, 18f, 50f }) writer.Write(new HalfSingle(f).PackedValue);
-                    writer.Write((byte)0);
-                    writer.Write((byte)0);
-                    SendShip(host.LocalGamers[0], writer, new Vector3(60, 18, 50), true);
+                    WriteShot(writer, 0, new Vector3(50, 18, 50), 0);
+                    WriteShip(writer, new Vector3(60, 18, 50), 0, true, 1, 1);
+                    host.LocalGamers[0].SendData(writer, SendDataOptions.None);
                 }), Until(() => remote() != null), Do(() =>
                 {
                     Assert.Contains("Pilot 2 joined the fight.", play.Get<string[]>("messages"));
@@ -418,7 +401,8 @@ namespace Frag_Your_Friends.Tests
                 }), Wait(1), Do(() =>
                 {
                     Assert.Equal("Pilot 1", remote().killed_by);
-                    SendShip(host.LocalGamers[0], writer, new Vector3(60, 18, 50), false);
+                    WriteShip(writer, new Vector3(60, 18, 50), 0, false, 1, 1);
+                    host.LocalGamers[0].SendData(writer, SendDataOptions.None);
                 }), Until(() => play.Camera.points == 10), Do(() =>
                 {
                     Assert.Equal("Pilot 1 shot down  Pilot 2.", play.Get<string[]>("messages")[0]);

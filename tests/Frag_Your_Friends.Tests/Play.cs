@@ -5,6 +5,7 @@ using System.Reflection;
 using Frag_Your_Friends;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics.PackedVector;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Storage;
@@ -99,6 +100,32 @@ namespace Frag_Your_Friends.Tests
 
         /// <summary>From the menu: New War, until the player flies.</summary>
         public IEnumerable<object> NewWar() => Steps(new[] { Press(Buttons.A), Until(() => Get<int>("new_level") == 2 && Camera.active) });
+
+        /// <summary>Writes a shot (packet 2) as another console does; angles in 256ths of a turn.</summary>
+        public static void WriteShot(PacketWriter writer, byte type, Vector3 position, byte leftright)
+        {
+            writer.Write((byte)2);
+            writer.Write(type);
+            WritePlace(writer, position, leftright);
+        }
+
+        /// <summary>Writes a ship (packet 1) as another console does.</summary>
+        public static void WriteShip(PacketWriter writer, Vector3 position, byte leftright, bool active, byte model, byte skin)
+        {
+            writer.Write((byte)1);
+            WritePlace(writer, position, leftright);
+            writer.Write((byte)(active ? 1 : 0));
+            writer.Write(model);
+            writer.Write(skin);
+        }
+
+        private static void WritePlace(PacketWriter writer, Vector3 position, byte leftright)
+        {
+            foreach (float f in new[] { position.X, position.Y, position.Z })
+                writer.Write(new HalfSingle(f).PackedValue);
+            writer.Write(leftright);
+            writer.Write((byte)0);
+        }
 
         public void Dispose()
         {

@@ -214,27 +214,14 @@ namespace Frag_Your_Friends.Tests
         {
             using var play = new Play();
             var writer = new PacketWriter();
-            void Ship(byte active, byte model, byte skin)
-            {
-                writer.Write((byte)1);
-                foreach (float f in new[] { 10f, 12f, 14f }) writer.Write(new HalfSingle(f).PackedValue);
-                writer.Write((byte)64);
-                writer.Write((byte)0);
-                writer.Write(active);
-                writer.Write(model);
-                writer.Write(skin);
-            }
             Assert.True(play.Run(play.ToMenu(), Do(() =>
             {
                 Guide.ShowSignIn(1, true);
                 var host = NetworkSession.Create(NetworkSessionType.PlayerMatch, new[] { Gamer.SignedInGamers[PlayerIndex.Two] }, 8, 0, null);
                 var guest = NetworkSession.Join(NetworkSession.Find(NetworkSessionType.PlayerMatch, new[] { Gamer.SignedInGamers[PlayerIndex.One] }, null)[0]);
-                writer.Write((byte)2);
-                writer.Write((byte)3);
-                foreach (float f in new[] { 1f, 2f, 3f }) writer.Write(new HalfSingle(f).PackedValue);
-                writer.Write((byte)128);
-                writer.Write((byte)0);
-                Ship(1, 9, 200);
+                var place = new Vector3(10, 12, 14);
+                WriteShot(writer, 3, new Vector3(1, 2, 3), 128);
+                WriteShip(writer, place, 64, true, 9, 200);
                 host.LocalGamers[0].SendData(writer, SendDataOptions.None);
                 play.Game.ReceiveNetworkData(guest.LocalGamers[0], new GameTime());
                 Bullet shot = play.Get<Bullet[]>("bullets").Single(b => b.active);
@@ -242,11 +229,11 @@ namespace Frag_Your_Friends.Tests
                 Assert.Equal(MathHelper.Pi, shot.leftrightRot, 3);
                 Camera remote = play.Get<Camera[]>("temp_cameras")[0];
                 Assert.Equal((0, 0, true), (remote.player_model, remote.player_skin, remote.active));
-                Assert.Equal(new Vector3(10, 12, 14), remote.cameraPosition);
+                Assert.Equal(place, remote.cameraPosition);
                 Assert.Equal(MathHelper.PiOver2, remote.leftrightRot, 3);
-                Ship(1, 2, 2);
+                WriteShip(writer, place, 64, true, 2, 2);
                 host.LocalGamers[0].SendData(writer, SendDataOptions.None);
-                Ship(0, 2, 2);
+                WriteShip(writer, place, 64, false, 2, 2);
                 host.LocalGamers[0].SendData(writer, SendDataOptions.None);
                 play.Game.ReceiveNetworkData(guest.LocalGamers[0], new GameTime());
                 Assert.Equal((2, 2, false), (remote.player_model, remote.player_skin, remote.active));
