@@ -1568,6 +1568,7 @@ namespace Frag_Your_Friends
 
                     camera.active = true;
                     camera.which = myIndex;
+                    camera.previous = GamePad.GetState(myIndex);
                     camera.set_Viewport(0);
                     ask_once = true;
                     loading = 1;

@@ -26,10 +26,13 @@ namespace Frag_Your_Friends.Tests
             {
                 Assert.False(play.Get<bool>("thePlayer"));
                 Assert.True(play.Shows(Color.Orange, new Rectangle(300, 100, 100, 130)));
-            }), play.ToMenu(), Do(() =>
+            }), Do(() => play.Pad.Held = Buttons.A), Until(() => play.Get<int>("loading") == 3 && play.Camera.g != null && play.Get<bool>("know_device") && play.Get<int>("is_saving") == 2), Wait(3),
+                Do(() => play.Pad.Held = 0), Wait(2), Do(() =>
             {
                 Assert.Equal(PlayerIndex.One, play.Get<PlayerIndex>("myIndex"));
                 Assert.True(play.Get<bool>("menu"));
+                Assert.Equal(0, play.Get<int>("choice"));
+                Assert.Null(play.Get<NetworkSession>("networkSession"));
                 Assert.Equal(6, play.Get<Model>("skyboxModel").Meshes.Count);
                 Assert.Equal(MediaState.Playing, MediaPlayer.State);
                 Assert.True(MediaPlayer.IsRepeating);
