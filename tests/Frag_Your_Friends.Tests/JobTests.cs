@@ -26,8 +26,7 @@ namespace Frag_Your_Friends.Tests
             {
                 Assert.False(play.Get<bool>("thePlayer"));
                 Assert.True(play.Shows(Color.Orange, new Rectangle(300, 100, 100, 130)));
-            }), Do(() => play.Pad.Held = Buttons.A), Until(() => play.Get<int>("loading") == 3 && play.Camera.g != null && play.Get<bool>("know_device") && play.Get<int>("is_saving") == 2), Wait(3),
-                Do(() => play.Pad.Held = 0), Wait(2), Do(() =>
+            }), play.ToMenu(), Do(() =>
             {
                 Assert.Equal(PlayerIndex.One, play.Get<PlayerIndex>("myIndex"));
                 Assert.True(play.Get<bool>("menu"));
@@ -339,9 +338,7 @@ namespace Frag_Your_Friends.Tests
                 {
                     Assert.True(play.Get<bool>("menu"));
                     Guide.ShowSignIn(1, true);
-                    var properties = new NetworkSessionProperties();
-                    properties[0] = 2;
-                    host = NetworkSession.Create(NetworkSessionType.PlayerMatch, new[] { Gamer.SignedInGamers[PlayerIndex.Two] }, 8, 0, properties);
+                    host = HostMatch(2);
                 }), play.Press(Buttons.A), Until(() => play.Get<int>("finding_matches") == 2), Do(() =>
                 {
                     var found = play.Get<AvailableNetworkSessionCollection>("availableSessions");
@@ -351,9 +348,7 @@ namespace Frag_Your_Friends.Tests
                 }), Do(() => play.Pad.Held = Buttons.A), Until(() => play.Get<bool>("fail_find")), Do(() => play.Pad.Held = 0), Until(() => play.Get<int>("finding_matches") == 2), Do(() =>
                 {
                     Assert.Equal(0, play.Get<AvailableNetworkSessionCollection>("availableSessions").Count);
-                    var properties = new NetworkSessionProperties();
-                    properties[0] = 2;
-                    host = NetworkSession.Create(NetworkSessionType.PlayerMatch, new[] { Gamer.SignedInGamers[PlayerIndex.Two] }, 8, 0, properties);
+                    host = HostMatch(2);
                 }), play.Press(Buttons.X), Until(() => play.Get<int>("finding_matches") == 2),
                 play.Press(Buttons.A), Until(() => play.Get<int>("new_level") == 2 && play.Camera.active), Do(() =>
                 {
@@ -377,9 +372,7 @@ namespace Frag_Your_Friends.Tests
             {
                 Guide.SimulateTrialMode = false;
                 Guide.ShowSignIn(1, true);
-                var properties = new NetworkSessionProperties();
-                properties[0] = 1;
-                host = NetworkSession.Create(NetworkSessionType.PlayerMatch, new[] { Gamer.SignedInGamers[PlayerIndex.Two] }, 8, 0, properties);
+                host = HostMatch(1);
                 host.Update();
             }), play.Press(Buttons.DPadDown), play.Press(Buttons.A), Until(() => play.Get<int>("finding_matches") == 2),
                 play.Press(Buttons.A), Until(() => play.Get<int>("new_level") == 2 && play.Camera.active),

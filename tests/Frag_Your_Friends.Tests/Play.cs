@@ -93,13 +93,22 @@ namespace Frag_Your_Friends.Tests
             yield return 2;
         }
 
-        /// <summary>Presses A on the title and waits for the menu, with the content loaded.</summary>
+        /// <summary>Holds A from the title until the menu is up, with the content loaded, then lets go.</summary>
         public IEnumerable<object> ToMenu() => Steps(new[] {
-            Do(() => Pad.Held = Buttons.A), Until(() => Get<bool>("thePlayer")), Do(() => Pad.Held = 0),
-            Until(() => Get<int>("loading") == 3 && Camera.g != null && Get<bool>("know_device") && Get<int>("is_saving") == 2) });
+            Do(() => Pad.Held = Buttons.A),
+            Until(() => Get<int>("loading") == 3 && Camera.g != null && Get<bool>("know_device") && Get<int>("is_saving") == 2),
+            Do(() => Pad.Held = 0), Wait(2) });
 
         /// <summary>From the menu: New War, until the player flies.</summary>
         public IEnumerable<object> NewWar() => Steps(new[] { Press(Buttons.A), Until(() => Get<int>("new_level") == 2 && Camera.active) });
+
+        /// <summary>Pilot 2 hosts a player match of the level, as another console does.</summary>
+        public static NetworkSession HostMatch(int level)
+        {
+            var properties = new NetworkSessionProperties();
+            properties[0] = level;
+            return NetworkSession.Create(NetworkSessionType.PlayerMatch, new[] { Gamer.SignedInGamers[PlayerIndex.Two] }, 8, 0, properties);
+        }
 
         /// <summary>Writes a shot (packet 2) as another console does; angles in 256ths of a turn.</summary>
         public static void WriteShot(PacketWriter writer, byte type, Vector3 position, byte leftright)

@@ -217,7 +217,7 @@ namespace Frag_Your_Friends.Tests
             Assert.True(play.Run(play.ToMenu(), Do(() =>
             {
                 Guide.ShowSignIn(1, true);
-                var host = NetworkSession.Create(NetworkSessionType.PlayerMatch, new[] { Gamer.SignedInGamers[PlayerIndex.Two] }, 8, 0, null);
+                var host = HostMatch(0);
                 var guest = NetworkSession.Join(NetworkSession.Find(NetworkSessionType.PlayerMatch, new[] { Gamer.SignedInGamers[PlayerIndex.One] }, null)[0]);
                 var place = new Vector3(10, 12, 14);
                 WriteShot(writer, 3, new Vector3(1, 2, 3), 128);
