@@ -2618,7 +2618,7 @@ namespace Frag_Your_Friends
                                             }
                                         }
 
-                                        if (camera.current.Buttons.Start == ButtonState.Pressed && camera.previous.Buttons.Start == ButtonState.Released)
+                                        if (game_type == "open" && camera.current.Buttons.Start == ButtonState.Pressed && camera.previous.Buttons.Start == ButtonState.Released)
                                         {
                                             if (ask_to_quit)
                                             {

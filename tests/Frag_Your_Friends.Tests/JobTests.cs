@@ -101,7 +101,8 @@ namespace Frag_Your_Friends.Tests
                 play.Hold(p => p.RightStick = new Vector2(0, -1), 3), Do(() => Assert.Equal(0, play.Get<int>("browse"))),
                 play.Hold(p => p.RightStick = new Vector2(1, 0), 3), Do(() => Assert.Equal(6, play.Get<int>("browse"))),
                 play.Look(), Do(() => Assert.True(play.Shows(Color.Orange, new Rectangle(150, 100, 150, 30)))),
-                play.Press(Buttons.B), Do(() => Assert.True(play.Get<bool>("menu")))));
+                play.Press(Buttons.B), Do(() => Assert.True(play.Get<bool>("menu"))),
+                play.Press(Buttons.A), play.Press(Buttons.Start), Do(() => Assert.True(play.Get<bool>("menu") && !play.Get<bool>("ask_to_quit")))));
         }
 
         [Fact]
