@@ -118,6 +118,11 @@ namespace Frag_Your_Friends.Tests
             cannon.updownRot = 2f;
             cannon.Update(Vector3.Zero);
             Assert.Equal((0f, 1.57f), (cannon.leftrightRot, cannon.updownRot));
+            // the player behind it, across the half turn: it turns the short way
+            cannon = new Bot(0, Vector3.Zero, 0, 0, 20, 0, 0);
+            for (int a = 0; a < 70; a++)
+                cannon.Update(new Vector3(-10, 0, 0.5f));
+            Assert.Equal(59 * 0.02f, cannon.leftrightRot, 3);
         }
 
         [Fact]
@@ -130,6 +135,10 @@ namespace Frag_Your_Friends.Tests
             ship.Update(new Vector3(0, 0, -10));
             Assert.Equal(new Vector3(0, 0, -0.1f).Z, ship.pos.Z, 3);
             Assert.Equal(0f, ship.pos.X, 3);
+            ship = new Bot(1, Vector3.Zero, MathHelper.Pi - 0.05f, 0, 20, 0, 0);
+            for (int a = 0; a < 10; a++)
+                ship.Update(new Vector3(-1000, 0, 50));
+            Assert.Equal(MathHelper.Pi, ship.leftrightRot, 3);
         }
 
         [Fact]

@@ -71,6 +71,7 @@ namespace Frag_Your_Friends
                 }
                 else if (decision > 60)
                 {
+                    target_angle1 = leftrightRot + MathHelper.WrapAngle(target_angle1 - leftrightRot);//turn the short way
                     if (target_angle1 > leftrightRot + 0.02f)
                     {
                         leftrightRot += 0.02f;
@@ -107,6 +108,7 @@ namespace Frag_Your_Friends
                     angleToDirection = Math.Atan2(direction.Y - pos.Y, direction.X);
                     target_angle2 = (float)angleToDirection;
                       
+                    target_angle1 = leftrightRot + MathHelper.WrapAngle(target_angle1 - leftrightRot);//turn the short way
                     if (target_angle1 > leftrightRot + 0.005f)
                     {
                         leftrightRot += 0.005f;
