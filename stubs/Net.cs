@@ -1,8 +1,9 @@
 // Stand-in for Xbox LIVE network sessions (Microsoft.Xna.Framework.Net): a plain stand-in inside the
 // process, with no network and no server. Each NetworkSession object is one console's view of a
 // session; PlayerMatch sessions created in this process are what Find lists. SendData queues the
-// bytes for every other gamer of the session; GamerJoined and GamerLeft are raised from each view's
-// next Update(); its gamer collections change at once.
+// bytes for every other gamer of the session (a packet from a gamer who has left since comes with
+// no sender); GamerJoined and GamerLeft are raised from each view's next Update(); its gamer
+// collections change at once.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -81,7 +82,7 @@ namespace Microsoft.Xna.Framework.Net
         {
             var (bytes, from) = Inbox.Dequeue();
             data.Load(bytes);
-            sender = session.GamerFor(from);
+            sender = session.Core.Members.Contains(from) ? session.GamerFor(from) : null;
             return bytes.Length;
         }
     }
@@ -152,6 +153,7 @@ namespace Microsoft.Xna.Framework.Net
         public event EventHandler<GamerLeftEventArgs> GamerLeft;
 
         private readonly SessionCore core;
+        internal SessionCore Core => core;
         internal readonly List<SignedInGamer> Locals;
         private readonly Dictionary<SignedInGamer, NetworkGamer> gamers = new Dictionary<SignedInGamer, NetworkGamer>();
         private readonly Queue<(NetworkGamer gamer, bool joined)> pending = new Queue<(NetworkGamer, bool)>();

@@ -507,7 +507,7 @@ namespace Frag_Your_Friends
                 NetworkGamer remoteGamer;
                 gamer.ReceiveData(packetReader, out remoteGamer);
 
-                if (!remoteGamer.IsLocal)
+                if (remoteGamer != null && !remoteGamer.IsLocal)
                 {
                     bool doneReading = false;
 

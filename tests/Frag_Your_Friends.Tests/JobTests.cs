@@ -404,6 +404,8 @@ namespace Frag_Your_Friends.Tests
                 {
                     Assert.Equal("Pilot 1 shot down  Pilot 2.", play.Get<string[]>("messages")[0]);
                     Assert.DoesNotContain(play.Get<Bot[]>("Bots"), b => b.active);
+                    WriteShip(writer, new Vector3(60, 18, 50), 0, true, 1, 1);
+                    host.LocalGamers[0].SendData(writer, SendDataOptions.None);
                     host.Dispose();
                 }), Until(() => remote() == null), Do(() => Assert.Equal("Pilot 2 quit.", play.Get<string[]>("messages")[0]))));
         }
