@@ -296,6 +296,11 @@ namespace Frag_Your_Friends
             if (e.Gamer.PlayerIndex == myIndex && thePlayer)
             {
                 camera.g = null;
+                if (gamer_picture != null)
+                {
+                    gamer_picture.Dispose();
+                    ImageStream.Dispose();
+                }
                 ImageStream = null;
                 profile = null;
                 gamer_picture = null;
@@ -688,7 +693,7 @@ namespace Frag_Your_Friends
                     return a;
                 }
             }
-            return 0;
+            return -1;
         }
 
         public void Add_Debris(Vector3 npos, float lr, float ud, int ntype, int nlife, int model, int texture)
@@ -1791,6 +1796,10 @@ namespace Frag_Your_Friends
                                 {
                                     if (finding_matches == 1)
                                     {
+                                        if (availableSessions != null)
+                                        {
+                                            availableSessions.Dispose();
+                                        }
                                         availableSessions =
                                             NetworkSession.Find(NetworkSessionType.PlayerMatch,
                                                                 1, null);
@@ -2031,7 +2040,7 @@ namespace Frag_Your_Friends
                                                         camera.reload_time = camera.reload_max;
                                                         camera.laser -= 1;
 
-                                                        if (camera.g != null && !Guide.IsTrialMode)
+                                                        if (ret >= 0 && camera.g != null && !Guide.IsTrialMode)
                                                         {
                                                             packetWriter.Write((byte)2);
 
@@ -2962,7 +2971,7 @@ namespace Frag_Your_Friends
                                                     {
                                                         if ((i >= 0) && (i < availableSessions.Count))
                                                         {
-                                                            if (selectedSessionIndex == kucka)
+                                                            if (i == kucka)
                                                             {
                                                                 if ((availableSessions[i].OpenPublicGamerSlots == 0))
                                                                 {
