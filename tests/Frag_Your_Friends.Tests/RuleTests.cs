@@ -123,6 +123,12 @@ namespace Frag_Your_Friends.Tests
             for (int a = 0; a < 70; a++)
                 cannon.Update(new Vector3(-10, 0, 0.5f));
             Assert.Equal(59 * 0.02f, cannon.leftrightRot, 3);
+            // its last turn takes it past 6.28, which loops over to 0: it is still on aim when it fires
+            cannon = new Bot(0, Vector3.Zero, 5.102f, 0, 20, 0, 0);
+            for (int a = 0; a < 112; a++)
+                cannon.Update(new Vector3(0, 0, -10));
+            Assert.Equal((9, 0f), (cannon.decision, cannon.leftrightRot));
+            Assert.InRange(cannon.target_angle1, -0.05f, 0.05f);
         }
 
         [Fact]

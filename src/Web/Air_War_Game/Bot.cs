@@ -55,6 +55,7 @@ namespace Frag_Your_Friends
                 {
                     updownRot = -1.57f;
                 }
+                target_angle1 = leftrightRot + MathHelper.WrapAngle(target_angle1 - leftrightRot);//turn the short way, and stay on aim when the heading loops over
                 
                 decision--;
                 if (decision <= 0)
@@ -71,7 +72,6 @@ namespace Frag_Your_Friends
                 }
                 else if (decision > 60)
                 {
-                    target_angle1 = leftrightRot + MathHelper.WrapAngle(target_angle1 - leftrightRot);//turn the short way
                     if (target_angle1 > leftrightRot + 0.02f)
                     {
                         leftrightRot += 0.02f;
