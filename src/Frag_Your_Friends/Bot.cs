@@ -127,12 +127,8 @@ namespace Frag_Your_Friends
                     }
 
 
-                    Vector3 moveDirection;
-                    Matrix RotationMatrix;
-                    Vector3 targetarrow;
-                    moveDirection = new Vector3(0, 0, 0);
-                    RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY((leftrightRot - 1.57f));
-                    targetarrow = Vector3.Transform(new Vector3(0, 0, -1), RotationMatrix);
+                    Matrix RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY((leftrightRot - 1.57f));
+                    Vector3 targetarrow = Vector3.Transform(new Vector3(0, 0, -1), RotationMatrix);
                     pos += 0.1f * targetarrow;
 
             }

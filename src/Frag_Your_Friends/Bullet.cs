@@ -21,7 +21,6 @@ namespace Frag_Your_Friends
             leftrightRot = lr;
             updownRot = ud;
             type = ntype;
-            Vector3 moveDirection;
             Matrix RotationMatrix;
             Vector3 targetarrow;
             //--------------TYPE 0 BUILD--------------
@@ -29,7 +28,6 @@ namespace Frag_Your_Friends
             {
                
                 damage = 5;
-                moveDirection = new Vector3(0, 0, 0);
                 RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
                 targetarrow = Vector3.Transform(new Vector3(0, -0.25f, -1), RotationMatrix);
                 pos += 2.0f * targetarrow;
@@ -41,7 +39,6 @@ namespace Frag_Your_Friends
             {
                
                 damage = 7;
-                moveDirection = new Vector3(0, 0, 0);
                 RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
                 targetarrow = Vector3.Transform(new Vector3(-0.5f, 0, -1), RotationMatrix);
                 pos += 2.0f * targetarrow;
@@ -52,7 +49,6 @@ namespace Frag_Your_Friends
                 
 
                 damage = 7;
-                moveDirection = new Vector3(0, 0, 0);
                 RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
                 targetarrow = Vector3.Transform(new Vector3(0.5f, 0, -1), RotationMatrix);
                 pos += 2.0f * targetarrow;
@@ -63,7 +59,6 @@ namespace Frag_Your_Friends
                 
 
                 damage = 10;
-                moveDirection = new Vector3(0, 0, 0);
                 RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
                 targetarrow = Vector3.Transform(new Vector3(-0.5f, -0.25f, -1), RotationMatrix);
                 pos += 2.0f * targetarrow;
@@ -74,7 +69,6 @@ namespace Frag_Your_Friends
                 
 
                 damage = 10;
-                moveDirection = new Vector3(0, 0, 0);
                 RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
                 targetarrow = Vector3.Transform(new Vector3(0.5f, -0.25f, -1), RotationMatrix);
                 pos += 2.0f * targetarrow;
@@ -85,7 +79,6 @@ namespace Frag_Your_Friends
                 
 
                 damage = 10;
-                moveDirection = new Vector3(0, 0, 0);
                 RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
                 targetarrow = Vector3.Transform(new Vector3(0.5f, 0.25f, -1), RotationMatrix);
                 pos += 2.0f * targetarrow;
@@ -96,7 +89,6 @@ namespace Frag_Your_Friends
                 
 
                 damage = 10;
-                moveDirection = new Vector3(0, 0, 0);
                 RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
                 targetarrow = Vector3.Transform(new Vector3(-0.5f, 0.25f, -1), RotationMatrix);
                 pos += 2.0f * targetarrow;
@@ -106,12 +98,10 @@ namespace Frag_Your_Friends
 
         public void Update()
         {
-            Vector3 moveDirection;
             Matrix RotationMatrix;
             Vector3 targetarrow;
             if (type < 7)
             {
-            moveDirection = new Vector3(0, 0, 0);
             RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
             targetarrow = Vector3.Transform(new Vector3(0, 0, -1), RotationMatrix);
             pos += 1.5f*targetarrow;

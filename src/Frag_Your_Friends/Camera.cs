@@ -214,23 +214,15 @@ namespace Frag_Your_Friends
 
         public Vector3 future_position(Vector3 vectorToAdd)
         {
-            Vector3 hope = new Vector3(0, 0, 0);
-
             Matrix cameraRotation = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
             Vector3 rotatedVector = Vector3.Transform(vectorToAdd, cameraRotation);
-            hope = cameraPosition + movement_speed * rotatedVector;
-
-            return hope;
+            return cameraPosition + movement_speed * rotatedVector;
         }
         public Vector3 future_position_set(Vector3 vectorToAdd)
         {
-            Vector3 hope = new Vector3(0, 0, 0);
-
             Matrix cameraRotation = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
             Vector3 rotatedVector = Vector3.Transform(vectorToAdd, cameraRotation);
-            hope = cameraPosition + rotatedVector;
-
-            return hope;
+            return cameraPosition + rotatedVector;
         }
         public void AddToCameraPosition(Vector3 vectorToAdd)
         {
@@ -248,10 +240,8 @@ namespace Frag_Your_Friends
         public override void Update(GameTime gameTime)
         {
             GamePadState currentState = GamePad.GetState(which);
-            float leftrightRotationThing = 0;
-            float updownRotationThing = 0;
-            leftrightRotationThing = currentState.ThumbSticks.Left.X;
-            updownRotationThing = -(currentState.ThumbSticks.Left.Y);
+            float leftrightRotationThing = currentState.ThumbSticks.Left.X;
+            float updownRotationThing = -(currentState.ThumbSticks.Left.Y);
             if (inverted == true)
             {
                 updownRotationThing *= -1;

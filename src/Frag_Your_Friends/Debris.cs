@@ -37,7 +37,6 @@ namespace Frag_Your_Friends
                 {
                     updownRot -= 0.03f;
                 }
-                Vector3 moveDirection = new Vector3(0, 0, 0);
                 Matrix RotationMatrix = Matrix.CreateRotationX(updownRot) * Matrix.CreateRotationY(leftrightRot);
                 Vector3 targetarrow = Vector3.Transform(new Vector3(0, 0, -1), RotationMatrix);
                 pos += 0.1f * targetarrow;
