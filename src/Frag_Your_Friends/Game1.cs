@@ -1977,40 +1977,40 @@ namespace Frag_Your_Friends
                                                         shot.Play();
                                                         int ret = 0;
 
-                                                        string tempgamename;
+                                                        string player_name;
 
                                                         if (camera.g == null)
                                                         {
-                                                            tempgamename = "You";
+                                                            player_name = "You";
                                                         }
                                                         else
                                                         {
-                                                            tempgamename = camera.g.ToString();
+                                                            player_name = camera.g.ToString();
                                                         }
 
                                                         if (camera.player_model == 0)
                                                         {
-                                                            ret = Add_Bullet(tempgamename, 0, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
+                                                            ret = Add_Bullet(player_name, 0, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
                                                         }
                                                         if (camera.player_model == 1)
                                                         {
                                                             if (camera.fire_spot == 0)
                                                             {
-                                                                ret = Add_Bullet(tempgamename, 1, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
+                                                                ret = Add_Bullet(player_name, 1, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
 
                                                                 camera.fire_spot = 1;
                                                             }
                                                             else
                                                             {
                                                                 camera.fire_spot = 0;
-                                                                ret = Add_Bullet(tempgamename, 2, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
+                                                                ret = Add_Bullet(player_name, 2, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
                                                             }
                                                         }
                                                         if (camera.player_model == 2)
                                                         {
                                                             if (camera.fire_spot == 0)
                                                             {
-                                                                ret = Add_Bullet(tempgamename, 3, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
+                                                                ret = Add_Bullet(player_name, 3, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
 
                                                                 camera.fire_spot = 1;
                                                             }
@@ -2019,19 +2019,19 @@ namespace Frag_Your_Friends
                                                                 if (camera.fire_spot == 1)
                                                                 {
                                                                     camera.fire_spot = 2;
-                                                                    ret = Add_Bullet(tempgamename, 4, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
+                                                                    ret = Add_Bullet(player_name, 4, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
                                                                 }
                                                                 else
                                                                 {
                                                                     if (camera.fire_spot == 2)
                                                                     {
                                                                         camera.fire_spot = 3;
-                                                                        ret = Add_Bullet(tempgamename, 5, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
+                                                                        ret = Add_Bullet(player_name, 5, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
                                                                     }
                                                                     else
                                                                     {
                                                                         camera.fire_spot = 0;
-                                                                        ret = Add_Bullet(tempgamename, 6, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
+                                                                        ret = Add_Bullet(player_name, 6, camera.cameraPosition, camera.leftrightRot, camera.updownRot);
                                                                     }
                                                                 }
                                                             }
@@ -2248,14 +2248,14 @@ namespace Frag_Your_Friends
                                                     {
                                                         bullets[a].Update();
 
-                                                        string temp_camera = "You";
+                                                        string player_name = "You";
 
                                                         if (camera.g != null)
                                                         {
-                                                            temp_camera = camera.g.ToString();
+                                                            player_name = camera.g.ToString();
                                                         }
 
-                                                        if ((camera.active) && (temp_camera != bullets[a].owner))
+                                                        if ((camera.active) && (player_name != bullets[a].owner))
                                                         {
                                                             if (bullets[a].owner == "Bots")
                                                             {
@@ -2466,8 +2466,8 @@ namespace Frag_Your_Friends
                                                                 {
                                                                     if (Bots[a].target_angle1 > Bots[a].leftrightRot - 0.05f && Bots[a].target_angle1 < Bots[a].leftrightRot + 0.05f && Bots[a].target_angle2 > Bots[a].updownRot - 0.05f && Bots[a].target_angle2 < Bots[a].updownRot + 0.05f)
                                                                     {
-                                                                        string banana = "Bots";
-                                                                        Add_Bullet(banana, 0, new Vector3(Bots[a].pos.X, Bots[a].pos.Y + 1, Bots[a].pos.Z), Bots[a].leftrightRot, Bots[a].updownRot);
+                                                                        string name = "Bots";
+                                                                        Add_Bullet(name, 0, new Vector3(Bots[a].pos.X, Bots[a].pos.Y + 1, Bots[a].pos.Z), Bots[a].leftrightRot, Bots[a].updownRot);
                                                                     }
                                                                 }
                                                             }
@@ -2580,11 +2580,11 @@ namespace Frag_Your_Friends
                                                             {
                                                                 Bots[a].dead_timer = 0;
 
-                                                                int rand_someone = rand.Next(0, 2);
+                                                                int bot_type = rand.Next(0, 2);
 
                                                                 Bots[a].active = true;
 
-                                                                if (rand_someone == 0)
+                                                                if (bot_type == 0)
                                                                 {
                                                                     Bots[a] = new Bot(0, new Vector3(0, 0, 0), 0, 0, 20, 0, 0);
                                                                     Vector2 v2 = new Vector2(rand.Next(3, map.GetLength(0) - 3), rand.Next(3, map.GetLength(2) - 3));
@@ -2600,10 +2600,10 @@ namespace Frag_Your_Friends
                                                                     }
                                                                 }
 
-                                                                if (rand_someone == 1)
+                                                                if (bot_type == 1)
                                                                 {
-                                                                    int var_che = rand.Next(0, ship.GetLength(0));
-                                                                    Bots[a] = new Bot(1, new Vector3(0, 0, 0), 0, 0, 20, var_che, var_che);
+                                                                    int random_ship = rand.Next(0, ship.GetLength(0));
+                                                                    Bots[a] = new Bot(1, new Vector3(0, 0, 0), 0, 0, 20, random_ship, random_ship);
                                                                     Vector2 v2 = new Vector2(rand.Next(3, map.GetLength(0) - 3), rand.Next(3, map.GetLength(2) - 3));
                                                                     Bots[a].pos.X = v2.X;
                                                                     Bots[a].pos.Z = v2.Y;
@@ -2690,27 +2690,27 @@ namespace Frag_Your_Friends
             base.Update(gameTime);
         }
 
-        public void draw_player(Camera camera1, Camera camera2)
+        public void draw_player(Camera player, Camera viewer)
         {
-            Vector3 cube = new Vector3(camera1.cameraPosition.X - 2, camera1.cameraPosition.Y - 2, camera1.cameraPosition.Z - 2);
+            Vector3 cube = new Vector3(player.cameraPosition.X - 2, player.cameraPosition.Y - 2, player.cameraPosition.Z - 2);
             cube_bound.Min = cube;
 
-            cube = new Vector3(camera1.cameraPosition.X + 2, camera1.cameraPosition.Y + 2, camera1.cameraPosition.Z + 2);
+            cube = new Vector3(player.cameraPosition.X + 2, player.cameraPosition.Y + 2, player.cameraPosition.Z + 2);
             cube_bound.Max = cube;
 
             if (Frustum.Contains(cube_bound) != ContainmentType.Disjoint)
             {
-                draw_name(camera1, camera2);
-                DrawModel(ship[camera1.player_model], Matrix.Identity * Matrix.CreateRotationZ(camera1.updownRot) * Matrix.CreateRotationY(camera1.leftrightRot) * Matrix.CreateRotationY(1.57f) * Matrix.CreateTranslation(camera1.cameraPosition), camera2.view, camera2.projection, ship_image[camera1.player_skin], 1f);
+                draw_name(player, viewer);
+                DrawModel(ship[player.player_model], Matrix.Identity * Matrix.CreateRotationZ(player.updownRot) * Matrix.CreateRotationY(player.leftrightRot) * Matrix.CreateRotationY(1.57f) * Matrix.CreateTranslation(player.cameraPosition), viewer.view, viewer.projection, ship_image[player.player_skin], 1f);
             }
         }
 
-        public void draw_name(Camera camera1, Camera camera2)
+        public void draw_name(Camera player, Camera viewer)
         {
-            Vector3 k = camera2.viewport.Project(camera1.cameraPosition, camera2.projection, camera2.view, Matrix.Identity);
+            Vector3 screen_point = viewer.viewport.Project(player.cameraPosition, viewer.projection, viewer.view, Matrix.Identity);
 
-            int x = ((int)font.MeasureString(camera1.g.Gamertag).X / 2);
-            int y = ((int)font.MeasureString(camera1.g.Gamertag).Y * 3);
+            int x = ((int)font.MeasureString(player.g.Gamertag).X / 2);
+            int y = ((int)font.MeasureString(player.g.Gamertag).Y * 3);
 
             GraphicsDevice.BlendState = BlendState.AlphaBlend;
             GraphicsDevice.DepthStencilState = DepthStencilState.None;
@@ -2719,7 +2719,7 @@ namespace Frag_Your_Friends
 
             spriteBatch.Begin();
 
-            spriteBatch.DrawString(font, camera1.g.Gamertag, new Vector2((int)k.X - x - camera2.viewport.X, (int)k.Y - y - camera2.viewport.Y), Color.White);
+            spriteBatch.DrawString(font, player.g.Gamertag, new Vector2((int)screen_point.X - x - viewer.viewport.X, (int)screen_point.Y - y - viewer.viewport.Y), Color.White);
 
             spriteBatch.End();
 
@@ -2965,13 +2965,12 @@ namespace Frag_Your_Friends
                                                     spriteBatch.Begin();
                                                     spriteBatch.DrawString(font, "A to Join, B to Go Back", new Vector2(150, 100), Color.White);
 
-                                                    int kucka = selectedSessionIndex;
                                                     int where = 0;
-                                                    for (int i = kucka - 2; i < kucka + 3; i++)
+                                                    for (int i = selectedSessionIndex - 2; i < selectedSessionIndex + 3; i++)
                                                     {
                                                         if ((i >= 0) && (i < availableSessions.Count))
                                                         {
-                                                            if (i == kucka)
+                                                            if (i == selectedSessionIndex)
                                                             {
                                                                 if ((availableSessions[i].OpenPublicGamerSlots == 0))
                                                                 {
@@ -3307,17 +3306,15 @@ namespace Frag_Your_Friends
                                                         }
                                                     }
 
-                                                    int my_life = 0;
+                                                    int bar_height = camera.life * 2;
 
-                                                    my_life = camera.life * 2;
+                                                    spriteBatch.Draw(white, new Rectangle(475, 355 - bar_height, 7, bar_height), Color.Green * 0.5f);
 
-                                                    spriteBatch.Draw(white, new Rectangle(475, 355 - my_life, 7, my_life), Color.Green * 0.5f);
+                                                    bar_height = camera.laser * 10;
+                                                    spriteBatch.Draw(white, new Rectangle(499, 355 - bar_height, 7, bar_height), Color.Red * 0.5f);
 
-                                                    my_life = camera.laser * 10;
-                                                    spriteBatch.Draw(white, new Rectangle(499, 355 - my_life, 7, my_life), Color.Red * 0.5f);
-
-                                                    my_life = (int)camera.movement_speed * 3;
-                                                    spriteBatch.Draw(white, new Rectangle(523, 355 - my_life, 7, my_life), Color.Yellow * 0.5f);
+                                                    bar_height = (int)camera.movement_speed * 3;
+                                                    spriteBatch.Draw(white, new Rectangle(523, 355 - bar_height, 7, bar_height), Color.Yellow * 0.5f);
 
                                                     spriteBatch.Draw(sle, new Rectangle(475, 360, 72, 20), Color.White * 0.5f);
                                                     spriteBatch.Draw(bullet_image[0], new Rectangle(475, 385, 65, 40), Color.Blue * 0.5f);
