@@ -527,8 +527,7 @@ namespace Frag_Your_Friends
                                     int n_type = packetReader.ReadByte();
 
                                     Vector3 npos = new Vector3(0, 0, 0);
-                                    HalfSingle hs;
-                                    hs = new HalfSingle(0);
+                                    HalfSingle hs = new HalfSingle(0);
 
                                     hs.PackedValue = packetReader.ReadUInt16();
                                     npos.X = hs.ToSingle();
@@ -538,19 +537,15 @@ namespace Frag_Your_Friends
 
                                     hs.PackedValue = packetReader.ReadUInt16();
                                     npos.Z = hs.ToSingle();
-                                    byte val = 0;
+                                    byte val = packetReader.ReadByte();
+
+                                    float lr = val * (2 * (float)Math.PI) / 256;
 
                                     val = packetReader.ReadByte();
 
-                                    float temp3 = (float)val * (2 * (float)Math.PI) / 256;
+                                    float ud = val * (2 * (float)Math.PI) / 256;
 
-                                    val = 0;
-
-                                    val = packetReader.ReadByte();
-
-                                    float temp4 = (float)val * (2 * (float)Math.PI) / 256;
-
-                                    int ret = Add_Bullet(remoteGamer.ToString(), n_type, npos, temp3, temp4);
+                                    Add_Bullet(remoteGamer.ToString(), n_type, npos, lr, ud);
 
                                     break;
                                 }
@@ -562,8 +557,7 @@ namespace Frag_Your_Friends
                                         (this, new Vector3(0, 0, 0), new Vector3(0, 0, -1),
                                         Vector3.Up, PlayerIndex.One);
 
-                                        HalfSingle hs;
-                                        hs = new HalfSingle(0);
+                                        HalfSingle hs = new HalfSingle(0);
 
                                         hs.PackedValue = packetReader.ReadUInt16();
                                         receivedCamera.cameraPosition.X = hs.ToSingle();
@@ -573,20 +567,15 @@ namespace Frag_Your_Friends
 
                                         hs.PackedValue = packetReader.ReadUInt16();
                                         receivedCamera.cameraPosition.Z = hs.ToSingle();
-                                        byte val = 0;
-
-                                        val = packetReader.ReadByte();
+                                        byte val = packetReader.ReadByte();
 
                                         receivedCamera.leftrightRot = val * (2 * (float)Math.PI) / 256;
-
-                                        val = 0;
 
                                         val = packetReader.ReadByte();
 
                                         receivedCamera.updownRot = val * (2 * (float)Math.PI) / 256;
 
-                                        Alpha8 myA8;
-                                        myA8 = new Alpha8();
+                                        Alpha8 myA8 = new Alpha8();
 
                                         myA8.PackedValue = packetReader.ReadByte();
 
@@ -1921,33 +1910,29 @@ namespace Frag_Your_Friends
 
                                                                 packetWriter.Write((byte)1);
 
-                                                                HalfSingle hs;
-                                                                hs = new HalfSingle(camera.cameraPosition.X);
+                                                                HalfSingle hs = new HalfSingle(camera.cameraPosition.X);
                                                                 packetWriter.Write(hs.PackedValue);
                                                                 hs = new HalfSingle(camera.cameraPosition.Y);
                                                                 packetWriter.Write(hs.PackedValue);
                                                                 hs = new HalfSingle(camera.cameraPosition.Z);
                                                                 packetWriter.Write(hs.PackedValue);
 
-                                                                float temp = 0f;
-                                                                temp = (camera.leftrightRot) * 256;
+                                                                float temp = (camera.leftrightRot) * 256;
                                                                 temp /= 2 * (float)(Math.PI);
                                                                 packetWriter.Write((byte)temp);
-                                                                temp = 0f;
                                                                 temp = (camera.updownRot) * 256;
                                                                 temp /= 2 * (float)(Math.PI);
                                                                 packetWriter.Write((byte)temp);
 
-                                                                Alpha8 myA8;
-                                                                myA8 = new Alpha8();
+                                                                Alpha8 myA8 = new Alpha8();
 
                                                                 if (camera.active)
                                                                 {
-                                                                    myA8.PackedValue = (byte)1;
+                                                                    myA8.PackedValue = 1;
                                                                 }
                                                                 else
                                                                 {
-                                                                    myA8.PackedValue = (byte)0;
+                                                                    myA8.PackedValue = 0;
                                                                 }
 
                                                                 packetWriter.Write(myA8.PackedValue);
@@ -2046,19 +2031,16 @@ namespace Frag_Your_Friends
 
                                                             packetWriter.Write((byte)bullets[ret].type);
 
-                                                            HalfSingle hs;
-                                                            hs = new HalfSingle(bullets[ret].pos.X);
+                                                            HalfSingle hs = new HalfSingle(bullets[ret].pos.X);
                                                             packetWriter.Write(hs.PackedValue);
                                                             hs = new HalfSingle(bullets[ret].pos.Y);
                                                             packetWriter.Write(hs.PackedValue);
                                                             hs = new HalfSingle(bullets[ret].pos.Z);
                                                             packetWriter.Write(hs.PackedValue);
 
-                                                            float temp = 0f;
-                                                            temp = (bullets[ret].leftrightRot) * 256;
+                                                            float temp = (bullets[ret].leftrightRot) * 256;
                                                             temp /= 2 * (float)(Math.PI);
                                                             packetWriter.Write((byte)temp);
-                                                            temp = 0f;
                                                             temp = (bullets[ret].updownRot) * 256;
                                                             temp /= 2 * (float)(Math.PI);
                                                             packetWriter.Write((byte)temp);
@@ -2780,7 +2762,7 @@ namespace Frag_Your_Friends
                             GraphicsDevice.DepthStencilState = DepthStencilState.Default;
                             GraphicsDevice.SamplerStates[0] = SamplerState.LinearWrap;
 
-                            Matrix projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(45.0f), (float)2.0, 1.0f, 50f);
+                            Matrix projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(45.0f), 2.0f, 1.0f, 50f);
                             Matrix view = Matrix.CreateLookAt(new Vector3(0, 2.75f, 1), Vector3.Zero, Vector3.Up);
 
                             DrawModel(ship[camera.player_model], Matrix.Identity * Matrix.CreateRotationX(rotatey) * Matrix.CreateTranslation(new Vector3(-1.9f, -15f, (choice * 2) - 8)), view, projection, ship_image[camera.player_skin], 1f);
@@ -2863,7 +2845,7 @@ namespace Frag_Your_Friends
                                             GraphicsDevice.DepthStencilState = DepthStencilState.Default;
                                             GraphicsDevice.SamplerStates[0] = SamplerState.LinearWrap;
 
-                                            Matrix projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(45.0f), (float)2.0, 1.0f, 50f);
+                                            Matrix projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(45.0f), 2.0f, 1.0f, 50f);
                                             Matrix view = Matrix.CreateLookAt(new Vector3(0, 2.75f, 1), Vector3.Zero, Vector3.Up);
 
                                             if (browse < 3)
