@@ -687,7 +687,7 @@ namespace Frag_Your_Friends
 
         public void Add_Debris(Vector3 npos, float lr, float ud, int ntype, int nlife, int model, int texture)
         {
-            for (int a = 0; a < 100; a++)
+            for (int a = 0; a < debris.Count(); a++)
             {
                 if (!debris[a].active)
                 {
@@ -2328,7 +2328,7 @@ namespace Frag_Your_Friends
                                                         {
                                                             if (camera.g == null || Guide.IsTrialMode || networkSession.RemoteGamers.Count == 0)
                                                             {
-                                                                for (int b = 0; b < 10; b++)
+                                                                for (int b = 0; b < Bots.Count(); b++)
                                                                 {
                                                                     if (Bots[b].active)
                                                                     {
@@ -3357,7 +3357,7 @@ namespace Frag_Your_Friends
 
                                                 if (show_messages > 0)
                                                 {
-                                                    for (int a = 0; a < 5; a++)
+                                                    for (int a = 0; a < messages.Count(); a++)
                                                     {
                                                         if (show_messages > 100)
                                                         {
