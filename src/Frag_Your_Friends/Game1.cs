@@ -102,8 +102,7 @@ namespace Frag_Your_Friends
 
             NetworkSessionProperties properties = new NetworkSessionProperties();
             Random rand = new Random();
-            int random_int = rand.Next(0, 4);
-            properties[0] = random_int;
+            properties[0] = rand.Next(0, 4);
 
             if (!Guide.IsTrialMode && (camera.g != null))
             {
@@ -273,7 +272,7 @@ namespace Frag_Your_Friends
         IAsyncResult result;
 
         bool thePlayer = false;
-        PlayerIndex myIndex = (PlayerIndex)0;
+        PlayerIndex myIndex = PlayerIndex.One;
 
         public Game1()
             : base()
