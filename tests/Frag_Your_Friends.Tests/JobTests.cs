@@ -13,7 +13,7 @@ using static Frag_Your_Friends.Tests.Play;
 
 namespace Frag_Your_Friends.Tests
 {
-    /// <summary>One test a job of ../shared/JOBS.md, played through the controller stand-in.</summary>
+    /// <summary>One test for each thing the game does, played through the controller stand-in.</summary>
     public class JobTests
     {
         private static readonly Rectangle Screen = new Rectangle(0, 0, 800, 480);
