@@ -21,13 +21,13 @@ namespace Frag_Your_Friends
         public int mod;
         public int skin;
 
-        public Bot(int ntype, Vector3 npos, float lf, float ud, float lif, int nmod, int nskin)
+        public Bot(int ntype, Vector3 npos, float lr, float ud, float lif, int nmod, int nskin)
         {
             decision = 0;
             type = ntype;
             active = true;
             pos = npos;
-            leftrightRot = lf;
+            leftrightRot = lr;
             updownRot = ud;
             life = lif;
             dead_timer = 0;
